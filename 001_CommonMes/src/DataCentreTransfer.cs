@@ -1,6 +1,4 @@
 using CommonMes.Mqtt;
-using HslCommunication.Core.Net;
-using HslCommunication.Enthernet;
 using HslCommunication.MQTT;
 using System;
 using System.Collections.Generic;
