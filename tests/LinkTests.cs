@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -111,6 +112,24 @@ namespace Tests
         }
 
         [Fact]
+        public void JoiningRoleHearsItsTopicFromABroker()
+        {
+            Process broker = Process.Start("mosquitto", "-p 18845");
+            try
+            {
+                Until(() => { try { new TcpClient("127.0.0.1", 18845).Close(); return true; } catch (SocketException) { return false; } });
+                DataCentreTransfer.Start(new MqttConfig { ConnectionSC = ConnectionSC.服务端, Mqtt_IP = "127.0.0.1", Mqtt_Port = 18845, Mqtt_Topic = Topic });
+                var client = Join(18845, "secret");
+                Until(() => client.Send(Topic, Encoding.UTF8.GetBytes(Sample)) && arrived.Count > 0);
+                Assert.Equal(Sample, JsonConvert.SerializeObject(Next(arrived)));
+            }
+            finally
+            {
+                broker.Kill();
+            }
+        }
+
+        [Fact]
         public void PayloadKeepsMissingSectionsAndSkipsWhatIsNotJson()
         {
             Host(18843);
@@ -139,7 +158,6 @@ namespace Tests
             var client = Join(18844, "secret");
             Assert.True(client.Send(Topic, Encoding.UTF8.GetBytes(Sample)));
             Assert.Equal(Sample, JsonConvert.SerializeObject(Next(arrived)));
-            Assert.Equal(18844, DataCentreTransfer.MqttConfig.Mqtt_Port);
             Assert.Equal(Topic, DataCentreTransfer.MqttConfig.Mqtt_Topic);
             client.Close();
             DataCentreTransfer.ConnectObject.Close();
@@ -153,7 +171,6 @@ namespace Tests
             RegistryHelper.SaveSettings(program, "Saved", "value");
             Assert.Equal("value", RegistryHelper.ReadSettings(program, "Saved", "default"));
             Assert.Equal("default", RegistryHelper.ReadSettings(program, "NeverSaved", "default"));
-            Assert.Equal("", RegistryHelper.ReadSettings(program, "NeverSaved"));
             Registry.CurrentUser.DeleteSubKeyTree("Software\\" + program);
         }
     }

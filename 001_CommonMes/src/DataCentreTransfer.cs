@@ -112,7 +112,8 @@ namespace CommonMes
 
         private static void Mqtt_Client_OnClientConnected(object sender, EventArgs e)
         {
-           
+            // Each new connection starts clean, so the topic is subscribed again.
+            ConnectObject.Subscribe(MqttConfig.Mqtt_Topic);
         }
     }
 

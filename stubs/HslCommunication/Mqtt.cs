@@ -139,7 +139,7 @@ namespace HslCommunication.MQTT
         }
 
         /// <summary>
-        /// Answers the packets that a client and a server answer alike, and hands each PUBLISH's
+        /// Answers the packets that come to a client or a server, and hands each PUBLISH's
         /// topic and payload to received.
         /// </summary>
         public static void Answer(Stream stream, int header, byte[] body, Action<string, byte[]> received)
@@ -161,6 +161,9 @@ namespace HslCommunication.MQTT
                     break;
                 case 6:
                     Write(stream, 0x70, body);
+                    break;
+                case 8:
+                    Write(stream, 0x90, body.Take(2).ToArray(), new byte[] { 0 });
                     break;
                 case 12:
                     Write(stream, 0xD0);

@@ -50,8 +50,8 @@ namespace HslCommunication.MQTT
                         throw new Exception("The server refused the connection, return code " + connack[1] + ".");
                     }
                     closing = false;
-                    OnClientConnected?.Invoke(this);
                     new Thread(Receive) { IsBackground = true }.Start();
+                    OnClientConnected?.Invoke(this);
                     return new OperateResult { IsSuccess = true };
                 }
                 catch (Exception ex)
@@ -69,7 +69,7 @@ namespace HslCommunication.MQTT
                 while (true)
                 {
                     byte[] body = MqttPacket.Read(stream, out int header);
-                    if (header >> 4 == 4 || header >> 4 == 7)
+                    if (header >> 4 == 4 || header >> 4 == 7 || header >> 4 == 9)
                     {
                         if (publishing.TryGetValue(body[0] << 8 | body[1], out var done))
                         {
@@ -100,10 +100,6 @@ namespace HslCommunication.MQTT
             var done = publishing[id] = new ManualResetEventSlim();
             try
             {
-                if (stream == null)
-                {
-                    return new OperateResult { Message = "Not connected." };
-                }
                 MqttPacket.Write(stream, 0x30 | qos << 1, MqttPacket.Text(message.Topic), qos > 0 ? MqttPacket.Id(id) : new byte[0], message.Payload);
                 return qos == 0 || done.Wait(5000) ? new OperateResult { IsSuccess = true } : new OperateResult { Message = "No acknowledgement within five seconds." };
             }
@@ -115,6 +111,19 @@ namespace HslCommunication.MQTT
             {
                 publishing.TryRemove(id, out _);
             }
+        }
+
+        /// <summary>
+        /// Succeeds once the server acknowledges the topic, within five seconds.
+        /// </summary>
+        public OperateResult SubscribeMessage(string topic)
+        {
+            int id = Interlocked.Increment(ref packetId) % 65535 + 1;
+            var done = publishing[id] = new ManualResetEventSlim();
+            MqttPacket.Write(stream, 0x82, MqttPacket.Id(id), MqttPacket.Text(topic), new byte[] { 2 });
+            bool acknowledged = done.Wait(5000);
+            publishing.TryRemove(id, out _);
+            return new OperateResult { IsSuccess = acknowledged };
         }
 
         public void ConnectClose()

@@ -41,6 +41,7 @@ namespace CommonMes.Mqtt
                                  //资格验证的参数，用于登录权限的校验
                 Credentials = new MqttCredential(user, pwd),
             };
+            Client?.ConnectClose();
             Client = new MqttClient(options);
             Client.OnClientConnected += Client_OnClientConnected;
             Client.OnMqttMessageReceived += Client_OnMqttMessageReceived;
@@ -88,6 +89,14 @@ namespace CommonMes.Mqtt
             };
             // Returns false if publishing fails, even when State is true.
             return Client.PublishMessage(message).IsSuccess;
+        }
+
+        /// <summary>
+        /// 订阅主题
+        /// </summary>
+        public bool Subscribe(string topic)
+        {
+            return Client.SubscribeMessage(topic).IsSuccess;
         }
 
         /// <summary>
