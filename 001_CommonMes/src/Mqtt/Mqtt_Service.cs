@@ -54,12 +54,12 @@ namespace CommonMes.Mqtt
         {
             OnMqttMessageReceived?.Invoke(message.Topic, message.Payload);
         }
-        private int MqttServer_ClientVerification(MqttSession mqttSession, string clientId, string userName, string passwrod)
+        private int MqttServer_ClientVerification(MqttSession mqttSession, string clientId, string userName, string password)
         {
             // A return value of 0 accepts the login and any other value rejects it. Until User and
             // Password are set, both are null, so only a client that sends null credentials would
             // match.
-            if (userName == User && passwrod == Password)
+            if (userName == User && password == Password)
             {
                 return 0;
             
