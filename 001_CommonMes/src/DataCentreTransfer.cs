@@ -83,13 +83,13 @@ namespace CommonMes
         /// Handles messages from both roles. The topic is ignored, so every payload is treated as
         /// an UploadData JSON document.
         /// </summary>
-        private static void Mqtt_Client_OnMqttMessageReceived(string topic, byte[] obj)
+        private static void Mqtt_Client_OnMqttMessageReceived(string topic, byte[] payload)
         {
             // Bad UTF-8, bad JSON or an exception from a subscriber is swallowed, and that message
             // is simply lost.
             try
             {
-                string jsonStr = Encoding.UTF8.GetString(obj);
+                string jsonStr = Encoding.UTF8.GetString(payload);
                 UploadData message = SwifterJson.Json.Deserialize<UploadData>(jsonStr);
                 MqttMessageReceived?.Invoke(message);
 
