@@ -11,7 +11,7 @@ namespace HslCommunication.MQTT
     public class MqttClient
     {
         private readonly MqttConnectionOptions options;
-        private readonly ConcurrentDictionary<int, ManualResetEventSlim> publishing = new ConcurrentDictionary<int, ManualResetEventSlim>();
+        private readonly ConcurrentDictionary<int, ManualResetEventSlim> waiting = new ConcurrentDictionary<int, ManualResetEventSlim>();
         private TcpClient tcp;
         private NetworkStream stream;
         private bool closing;
@@ -71,7 +71,7 @@ namespace HslCommunication.MQTT
                     byte[] body = MqttPacket.Read(stream, out int header);
                     if (header >> 4 == 4 || header >> 4 == 7 || header >> 4 == 9)
                     {
-                        if (publishing.TryGetValue(body[0] << 8 | body[1], out var done))
+                        if (waiting.TryGetValue(body[0] << 8 | body[1], out var done))
                         {
                             done.Set();
                         }
@@ -97,7 +97,7 @@ namespace HslCommunication.MQTT
         public OperateResult PublishMessage(MqttApplicationMessage message)
         {
             int qos = (int)message.QualityOfServiceLevel, id = Interlocked.Increment(ref packetId) % 65535 + 1;
-            var done = publishing[id] = new ManualResetEventSlim();
+            var done = waiting[id] = new ManualResetEventSlim();
             try
             {
                 MqttPacket.Write(stream, 0x30 | qos << 1, MqttPacket.Text(message.Topic), qos > 0 ? MqttPacket.Id(id) : new byte[0], message.Payload);
@@ -109,7 +109,7 @@ namespace HslCommunication.MQTT
             }
             finally
             {
-                publishing.TryRemove(id, out _);
+                waiting.TryRemove(id, out _);
             }
         }
 
@@ -119,10 +119,10 @@ namespace HslCommunication.MQTT
         public OperateResult SubscribeMessage(string topic)
         {
             int id = Interlocked.Increment(ref packetId) % 65535 + 1;
-            var done = publishing[id] = new ManualResetEventSlim();
+            var done = waiting[id] = new ManualResetEventSlim();
             MqttPacket.Write(stream, 0x82, MqttPacket.Id(id), MqttPacket.Text(topic), new byte[] { 2 });
             bool acknowledged = done.Wait(5000);
-            publishing.TryRemove(id, out _);
+            waiting.TryRemove(id, out _);
             return new OperateResult { IsSuccess = acknowledged };
         }
 
